@@ -17,7 +17,12 @@ namespace DalvaNor {
         const int RATE = 44100, CH = 1, FMT_44K16M = 34, SVSF_XML = 8, SVSF_ASYNC = 1, SVSF_PURGE = 2;
         dynamic preview;
         static object New(string prog) {
-            return Activator.CreateInstance(Type.GetTypeFromProgID(prog));
+            try {
+                return Activator.CreateInstance(Type.GetTypeFromProgID(prog));
+            } catch (NotImplementedException) {
+                // No COM here (Mono): the stand-in assembly SAPI holds a class of the same full name.
+                return Activator.CreateInstance(Type.GetType(prog + ", SAPI", true));
+            }
         }
         public static List<Voice> Voices() {
             var list = new List<Voice>();

@@ -139,7 +139,7 @@ namespace DalvaNor
             KeyPreview = true;
             KeyDown += (s, e) =>
             {
-                if (e.Control && e.KeyCode == Keys.Return) { Preview(); e.Handled = true; return; }
+                if (e.Control && e.KeyCode == Keys.Return) { Preview(); e.SuppressKeyPress = true; return; }
                 if (e.Control && e.KeyCode == Keys.S) { Save(); e.Handled = true; return; }
                 if (e.KeyCode == Keys.Escape) { cancel = true; engine.Stop(); }
             };
@@ -494,6 +494,22 @@ namespace DalvaNor
             GC.WaitForPendingFinalizers();
             try { SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1)); }
             catch { }
+        }
+    }
+
+    internal static class Program
+    {
+        // --selftest DIR は調べて終わる。--demo DIR は見本を保存して終わる
+        [STAThread]
+        static int Main(string[] args)
+        {
+            if (args.Length == 2 && args[0] == "--selftest") return SelfTest.Run(args[1]);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var f = new MainForm();
+            if (args.Length == 2 && args[0] == "--demo") f.Demo = args[1];
+            Application.Run(f);
+            return 0;
         }
     }
 }
