@@ -342,8 +342,9 @@ namespace DalvaNor
                 }
                 catch (Exception ex) { msg = "ERR 作れませんでした: " + ex.Message; }
                 // All UI updates and the busy reset happen back on the UI thread, including after
-                // a failure, so the save button is always re-enabled.
-                BeginInvoke(new Action(() =>
+                // a failure, so the save button is always re-enabled. Once the window is closed
+                // there is nothing left to update.
+                try { BeginInvoke(new Action(() =>
                 {
                     busy = false;
                     save.Enabled = true;
@@ -355,7 +356,7 @@ namespace DalvaNor
                         try { Process.Start("explorer.exe", "/select,\"" + files[0] + "\""); } catch { }
                     }
                     if (done != null) done();
-                }));
+                })); } catch (InvalidOperationException) { }
             });
             // The worker runs as STA, and as a background thread so it does not keep the process
             // alive after the window closes.

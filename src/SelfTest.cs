@@ -107,20 +107,23 @@ namespace DalvaNor
                 foreach (var p in ps) p.Say = Logic.ApplyDict(Logic.Clean(p.Text), Logic.ParseDict("ネコ=ねこ"));
                 var res = new Engine().Make(ps, v[0], 0, 100, 0, null, null);
                 T(res != null && res.Count == 2, "2ファイル");
-                // More than 44100 bytes is at least half a second of 44100 Hz mono audio.
-                T(res[0].Pcm.Length > 44100 && res[0].Ms > 1500, "声が入っている " + res[0].Ms + "ms");
-                int n1 = res[0].Srt.Split(new[] { "-->" }, StringSplitOptions.None).Length - 1;
-                // The first file holds two sentences, so it has two subtitle entries.
-                T(n1 == 2, "字幕2行 " + n1);
-                T(res[1].Title == "二つ目", "2つ目の題");
+                if (res != null && res.Count == 2)
+                {
+                    // More than 44100 bytes is at least half a second of 44100 Hz mono audio.
+                    T(res[0].Pcm.Length > 44100 && res[0].Ms > 1500, "声が入っている " + res[0].Ms + "ms");
+                    int n1 = res[0].Srt.Split(new[] { "-->" }, StringSplitOptions.None).Length - 1;
+                    // The first file holds two sentences, so it has two subtitle entries.
+                    T(n1 == 2, "字幕2行 " + n1);
+                    T(res[1].Title == "二つ目", "2つ目の題");
 
-                Directory.CreateDirectory(dir);
-                string wavPath = Path.Combine(dir, "test.wav");
-                Engine.SaveWav(wavPath, res[0].Pcm);
-                Engine.SaveSrt(Path.Combine(dir, "test.srt"), res[0].Srt);
-                // The saved file is the PCM data plus the 44-byte header.
-                T(new FileInfo(wavPath).Length == res[0].Pcm.Length + 44, "WAV 保存");
-                Console.WriteLine("time " + sw.ElapsedMilliseconds + "ms");
+                    Directory.CreateDirectory(dir);
+                    string wavPath = Path.Combine(dir, "test.wav");
+                    Engine.SaveWav(wavPath, res[0].Pcm);
+                    Engine.SaveSrt(Path.Combine(dir, "test.srt"), res[0].Srt);
+                    // The saved file is the PCM data plus the 44-byte header.
+                    T(new FileInfo(wavPath).Length == res[0].Pcm.Length + 44, "WAV 保存");
+                    Console.WriteLine("time " + sw.ElapsedMilliseconds + "ms");
+                }
 
                 // 止められる
                 T(new Engine().Make(ps, v[0], 0, 100, 0, null, () => true) == null, "止められる");

@@ -195,7 +195,14 @@ namespace DalvaNor
             Press(f, "Escape");
             Wait(() => !Get<ProgressBar>(f, "bar").Visible, 30000);
             T(Info(f) == "やめました" && Directory.GetFiles(dir).Length == 0, "保存: Esc でやめる " + Info(f));
+
+            // 作っている途中でウィンドウを閉じる。落ちればここから先へ進まない
+            Answer(Path.Combine(dir, "closed.wav"));
+            Press(f, "ctrl+s");
+            Wait(() => Get<ProgressBar>(f, "bar").Value > 0, 15000);
             f.Close();
+            Pump(3000);
+            T(true, "保存: 途中で閉じる");
         }
 
         // 6. 閉じる時に残し、次に開いた時に戻す。範囲の外の数と、もう無い声は使わない
