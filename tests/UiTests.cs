@@ -199,10 +199,10 @@ namespace DalvaNor
             // 作っている途中でウィンドウを閉じる。落ちればここから先へ進まない
             Answer(Path.Combine(dir, "closed.wav"));
             Press(f, "ctrl+s");
-            Wait(() => Get<ProgressBar>(f, "bar").Value > 0, 15000);
+            bool saving = Wait(() => Info(f).StartsWith("作っています"), 15000);
             f.Close();
             Pump(3000);
-            T(true, "保存: 途中で閉じる");
+            T(saving, "保存: 途中で閉じる");
         }
 
         // 6. 閉じる時に残し、次に開いた時に戻す。範囲の外の数と、もう無い声は使わない
