@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 using System.Text;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace DalvaNor {
     public class Engine {

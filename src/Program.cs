@@ -386,7 +386,7 @@ namespace DalvaNor
             // Strict UTF-8 decoding throws on invalid bytes, which triggers the fallback to code
             // page 932; a leading BOM is removed.
             try { return new UTF8Encoding(false, true).GetString(b).TrimStart('\uFEFF'); }
-            catch { return System.Text.Encoding.GetEncoding(932).GetString(b); }
+            catch { return Encoding.GetEncoding(932).GetString(b); }
         }
 
         // 設定は1行 1組の「名前=値」
@@ -493,7 +493,7 @@ namespace DalvaNor
             // sizes asks Windows to page out as much as it can.
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            try { SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1)); }
+            try { SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1)); }
             catch { }
         }
     }
