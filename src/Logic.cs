@@ -145,7 +145,7 @@ namespace DalvaNor
             var sb = new StringBuilder();
             for (int i = 0; i < texts.Count; i++)
             {
-                sb.Append((i + 1)).Append("\r\n")
+                sb.Append(i + 1).Append("\r\n")
                   .Append(Time(startMs[i])).Append(" --> ").Append(Time(startMs[i] + lenMs[i])).Append("\r\n")
                   .Append(texts[i]).Append("\r\n\r\n");
             }

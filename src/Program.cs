@@ -13,7 +13,7 @@ namespace DalvaNor
     // 文章を音声ファイルに（Windows 標準の声）
     internal class MainForm : Form
     {
-        static readonly Color ORANGE = Color.FromArgb(245, 158, 11), INK = Color.FromArgb(34, 30, 26), SOFT = Color.FromArgb(251, 250, 247);
+        static readonly Color INK = Color.FromArgb(34, 30, 26), SOFT = Color.FromArgb(251, 250, 247);
         static readonly string DIR = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolsavikTools");
         static readonly string CONF = Path.Combine(DIR, "tts-file.txt");
@@ -469,7 +469,6 @@ namespace DalvaNor
                 + "読み方を直したい言葉は、右の読み辞書に書きます。");
             Directory.CreateDirectory(Demo);
             split.Checked = true;
-            Stopwatch.StartNew();
             // The callback runs on the UI thread once saving ends, captures the window, writes the
             // status line and then closes.
             Make(Pieces(body.Text), Path.Combine(Demo, "demo.wav"), () =>
