@@ -145,7 +145,7 @@ namespace DalvaNor
             };
             // Voices are loaded only after the form is shown; the demo is queued with BeginInvoke
             // so it starts once Shown has finished.
-            Shown += (s, e) => { LoadVoices(); Info(); if (Demo != null) BeginInvoke(new Action(RunDemo)); else Trim(); };
+            Shown += (s, e) => { LoadVoices(); Info(); if (Demo != null) BeginInvoke(new Action(RunDemo)); else TrimWorkingSet(); };
             FormClosing += (s, e) => { engine.Stop(); Store(); };
 
             Restore();
@@ -486,7 +486,7 @@ namespace DalvaNor
         [DllImport("kernel32.dll", EntryPoint = "SetProcessWorkingSetSize")]
         static extern bool SetProcessWorkingSetSize(IntPtr h, IntPtr min, IntPtr max);
 
-        void Trim()
+        void TrimWorkingSet()
         {
             // Garbage is collected and the working set is trimmed once at startup; -1 for both
             // sizes asks Windows to page out as much as it can.
