@@ -106,8 +106,9 @@ namespace DalvaNor
                 var ps = Logic.Split("こんにちは。ネコ読み上げのテストです。\n\n# 二つ目\nこれは二つ目のファイルです。", 40, 300, 800, true);
                 foreach (var p in ps) p.Say = Logic.ApplyDict(Logic.Clean(p.Text), Logic.ParseDict("ネコ=ねこ"));
                 var res = new Engine().Make(ps, v[0], 0, 100, 0, null, null);
-                T(res != null && res.Count == 2, "2ファイル");
-                if (res != null && res.Count == 2)
+                bool twoFiles = res != null && res.Count == 2;
+                T(twoFiles, "2ファイル");
+                if (twoFiles)
                 {
                     // More than 44100 bytes is at least half a second of 44100 Hz mono audio.
                     T(res[0].Pcm.Length > 44100 && res[0].Ms > 1500, "声が入っている " + res[0].Ms + "ms");
